@@ -518,7 +518,7 @@ namespace SnapSwitch
 							await GetActuatorModeAsync(sensor);
 							// Status is read only for these two modes. Other modes keep what
 							// UpdateFromStatus set from the mode reply.
-							if (sensor.Mode == SensorActuatorMode.Switch || sensor.Mode == SensorActuatorMode.MomentaryA)
+							if (sensor.Mode == SensorActuatorMode.Latching || sensor.Mode == SensorActuatorMode.MomentaryA)
 								await GetActuatorStatusAsync(sensor);
 						}
 					}
