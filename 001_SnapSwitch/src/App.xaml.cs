@@ -197,9 +197,9 @@ namespace SnapSwitch
                 });
                 break;
 
-            case IsyError.UnknownError:
+            case IsyError.ErrorResponse:
                 {
-                    // UnknownError carries no exception, so the report holds only the request and
+                    // ErrorResponse carries no exception, so the report holds only the request and
                     // the response text.
                     string details = "REQUEST:\n" + e.Request + "\n\nRESPONSE:\n" + e.Response;
 
@@ -213,7 +213,7 @@ namespace SnapSwitch
 
             case IsyError.ParseError:
                 {
-                    // ParseError and ConnectionDataError both call e.Exception.ToString(), so
+                    // ParseError and DataError both call e.Exception.ToString(), so
                     // these errors must always carry an exception or this line throws.
                     string details = e.Exception.ToString() + "\n\nREQUEST:\n" + e.Request + "\n\nRESPONSE:\n" + e.Response;
 
@@ -225,7 +225,7 @@ namespace SnapSwitch
                 }
                 break;
 
-            case IsyError.ConnectionDataError:
+            case IsyError.DataError:
                 {
                     string details = e.Exception.ToString() + "\n\nREQUEST:\n" + e.Request + "\n\nRESPONSE:\n" + e.Response;
 

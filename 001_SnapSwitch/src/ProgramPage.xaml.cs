@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Phone.Info;
 using Microsoft.Phone.Tasks;
-using SnapSwitch.Resources;
 
 namespace SnapSwitch
 {

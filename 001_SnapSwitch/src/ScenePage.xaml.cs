@@ -8,7 +8,6 @@ using System.Windows.Input;
 using Microsoft.Phone.Info;
 using Microsoft.Phone.Shell;
 using SnapSwitch.Controls;
-using SnapSwitch.Resources;
 
 namespace SnapSwitch
 {

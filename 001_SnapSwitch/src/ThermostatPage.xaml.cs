@@ -60,9 +60,9 @@ namespace SnapSwitch
                 IsyThermostat.ThermostatMode.Heat,
                 IsyThermostat.ThermostatMode.Cool,
                 IsyThermostat.ThermostatMode.Auto,
-                IsyThermostat.ThermostatMode.FanOn,
+                IsyThermostat.ThermostatMode.Fan,
                 IsyThermostat.ThermostatMode.FanAuto,
-                IsyThermostat.ThermostatMode.Program,
+                IsyThermostat.ThermostatMode.ProgramAuto,
                 IsyThermostat.ThermostatMode.ProgramCool,
             };
             }
@@ -89,7 +89,7 @@ namespace SnapSwitch
                 // The mode's integer value is the CLIMD argument, and the refresh brings the
                 // node's Mode back in line with the controller.
                 await controller.SendNodeCommandAsync(thermostat, "set", "CLIMD", ((int)mode).ToString());
-                await controller.UpdateNodeAsync(thermostat, refresh: true);
+                await controller.UpdateNodeAsync(thermostat, queryDeviceFirst: true);
             }
         }
     }

@@ -1,7 +1,6 @@
 using System.IO;
 using System.IO.IsolatedStorage;
 using SnapSwitch.Controls;
-using SnapSwitch.Resources;
 
 namespace SnapSwitch
 {

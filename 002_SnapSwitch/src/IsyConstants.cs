@@ -194,6 +194,10 @@ namespace SnapSwitch
         Latching = 0x00,
         MomentaryA = 0x01,
         MomentaryB = 0x02,
-        MomentaryC = 0x03
+        MomentaryC = 0x03,
+        Contact = 0x04,
+        SensorOnly = 0x05,
+        ActuatorOnly = 0x06,
+        Leak = 0x07
     }
 }

@@ -53,7 +53,12 @@ namespace SnapSwitch
             /// Indicates that the thermostat is following an automatic temperature change schedule
             /// (setback / schedule mode), in "cool" mode.
             /// </summary>
-            ProgramCool = 7
+            ProgramCool = 7,
+
+            /// <summary>
+            /// Indicates that the thermostat's fan runs only while heating or cooling.
+            /// </summary>
+            FanAuto = 8
         }
 
         private int temperature;
@@ -213,7 +218,7 @@ namespace SnapSwitch
                     break;
                 case "CLIMD":
                     int intMode;
-                    // Only values 0 through 7 map to a mode; anything else, including text that
+                    // Only values 0 through 8 map to a mode; anything else, including text that
                     // does not parse, falls back to Auto.
                     if (Int32.TryParse(value, out intMode) && Enum.IsDefined(typeof(ThermostatMode), intMode))
                         this.Mode = (ThermostatMode)intMode;

@@ -414,9 +414,9 @@ namespace SnapSwitch.Tests
         {
             IsyController controller = await LoadAsync();
             var thermostat = (IsyThermostat)Find(controller.Devices, Thermostat);
-            Assert.True(await controller.SendNodeCommandAsync(thermostat, "set", "CLIMD", "1"));
+            Assert.True(await controller.SendNodeCommandAsync(thermostat, "set", "CLIMD", "8"));
             Assert.True(await controller.UpdateNodeAsync(thermostat, false));
-            Assert.Equal(IsyThermostat.ThermostatMode.Heat, thermostat.Mode);
+            Assert.Equal(IsyThermostat.ThermostatMode.FanAuto, thermostat.Mode);
             Assert.True(await controller.SendNodeCommandAsync(thermostat, "set", "CLIMD", "42"));
             Assert.True(await controller.UpdateNodeAsync(thermostat, false));
             Assert.Equal(IsyThermostat.ThermostatMode.Auto, thermostat.Mode);

@@ -196,7 +196,7 @@ namespace SnapSwitch.Controls
         /// Awaitable wrapper around ShowDialog. The wait runs on a pool thread because the result
         /// arrives via the UI dispatcher; blocking the UI thread on the event would never complete.
         /// </summary>
-        public static async Task<DialogResult> ShowDialogAsync(string dialogName, object dataContext)
+        public static async Task<DialogResult> ShowDialogAsync(string dialogName, object dataContext = null)
         {
             var completedSignal = new ManualResetEvent(false);
             var completedResult = DialogResult.None;
