@@ -24,6 +24,8 @@ namespace SnapSwitch
 			get { return "RunOnLaunch(" + Node.Address + ")"; }
 		}
 
+		private bool hasRunOnLaunch;
+
 		protected override void HandleNodePropertyChanged(object sender,
 			System.ComponentModel.PropertyChangedEventArgs e)
 		{
@@ -39,10 +41,11 @@ namespace SnapSwitch
 					// The program runs once, only on the first full update (null property name) of
 					// a page opened from a tile, and only if it is enabled and flagged.
 					if (runOnLaunchCheckbox.IsChecked == true &&
-						e.PropertyName == null &&
+						e.PropertyName == null && !hasRunOnLaunch &&
 						NavigationContext.QueryString.ContainsKey("fromTile"))
 					{
 						// Only run on value of first update
+						hasRunOnLaunch = true;
 						runButton_Click(this, new RoutedEventArgs());
 					}
 				}

@@ -16,6 +16,19 @@ namespace SnapSwitch
             InitializeComponent();
         }               
 
+        protected override void HandleNodePropertyChanged(object sender,
+            System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == null || e.PropertyName == "IsOn" || e.PropertyName == "IsActuatorOn")
+            {
+                // Update switch control state; a sensor/actuator's toggle reflects its actuator
+                IsySensorActuator sensorActuator = Node as IsySensorActuator;
+                switchControl.IsOn = sensorActuator != null ? sensorActuator.IsActuatorOn : Node.IsOn;
+            }
+
+            base.HandleNodePropertyChanged(sender, e);
+        }
+
         /// <summary>
         /// Handles the toggle's command by sending DON or DOF to the node, or to the actuator
         /// address when the node is a combined sensor/actuator.

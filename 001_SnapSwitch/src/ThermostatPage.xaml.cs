@@ -63,6 +63,7 @@ namespace SnapSwitch
                 IsyThermostat.ThermostatMode.Fan,
                 IsyThermostat.ThermostatMode.FanAuto,
                 IsyThermostat.ThermostatMode.ProgramAuto,
+                IsyThermostat.ThermostatMode.ProgramHeat,
                 IsyThermostat.ThermostatMode.ProgramCool,
             };
             }

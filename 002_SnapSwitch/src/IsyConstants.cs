@@ -195,9 +195,9 @@ namespace SnapSwitch
         MomentaryA = 0x01,
         MomentaryB = 0x02,
         MomentaryC = 0x03,
-        Contact = 0x04,
-        SensorOnly = 0x05,
-        ActuatorOnly = 0x06,
-        Leak = 0x07
+        Contact = Latching,
+        SensorOnly = MomentaryA,
+        ActuatorOnly = MomentaryB,
+        Leak = MomentaryC
     }
 }

@@ -803,7 +803,9 @@ namespace SnapSwitch
 			set
 			{
 				connectionSettings = value;
-				if (connectionSettings != null)
+				// Settings without a host get no clients, as null settings do, so the pages can
+				// send the user to the settings page.
+				if (connectionSettings != null && !string.IsNullOrEmpty(connectionSettings.Host))
 				{
 					// The same port rule as SoapRequestUri, but under /rest/. All relative paths
 					// such as "nodes" and "programs/…" resolve against this base.

@@ -385,6 +385,14 @@ namespace SnapSwitch.Tests
         }
 
         [Fact]
+        public async Task AnEmptyHostLeavesTheControllerUnconnected()
+        {
+            // The pages' own empty-host check sends the user to the settings page.
+            var controller = new IsyController { ConnectionSettings = new IsyConnectionSettings { Host = "" } };
+            Assert.False(await controller.UpdateAllNodesAsync());
+        }
+
+        [Fact]
         public async Task AnUnknownAddressGivesTheErrorResponseAndLeavesTheNode()
         {
             IsyController controller = await LoadAsync();
