@@ -170,10 +170,13 @@ namespace SnapSwitch
 				Stream requestBody = await requestObject.GetRequestStreamAsync();
 				requestBody.Write(requestBytes, 0, requestBytes.Length);
 				requestBody.Close();
-				var webResponse = await requestObject.GetResponseAsync();
-				HttpWebResponse response = (HttpWebResponse)webResponse;
-				var responseStream = response.GetResponseStream();
-				string responseText = await new StreamReader(responseStream).ReadToEndAsync();
+				string responseText;
+				using (var webResponse = await requestObject.GetResponseAsync())
+				{
+					HttpWebResponse response = (HttpWebResponse)webResponse;
+					var responseStream = response.GetResponseStream();
+					responseText = await new StreamReader(responseStream).ReadToEndAsync();
+				}
 				OnStatus(false);
 
 				string data = responseText;
@@ -225,10 +228,13 @@ namespace SnapSwitch
 				Stream requestBody = await requestObject.GetRequestStreamAsync();
 				requestBody.Write(requestBytes, 0, requestBytes.Length);
 				requestBody.Close();
-				var webResponse = await requestObject.GetResponseAsync();
-				HttpWebResponse response = (HttpWebResponse)webResponse;
-				var responseStream = response.GetResponseStream();
-				string responseText = await new StreamReader(responseStream).ReadToEndAsync();
+				string responseText;
+				using (var webResponse = await requestObject.GetResponseAsync())
+				{
+					HttpWebResponse response = (HttpWebResponse)webResponse;
+					var responseStream = response.GetResponseStream();
+					responseText = await new StreamReader(responseStream).ReadToEndAsync();
+				}
 				OnStatus(false);
 
 				string data = responseText;
@@ -383,7 +389,7 @@ namespace SnapSwitch
 					foreach (var sceneElement in nodesElement.Elements("group"))
 					{
 						// Insert or update into scenes list
-						CreateOrUpdateScene(sceneElement);
+						await CreateOrUpdateScene(sceneElement);
 					}
 				}
 				catch (Exception exception)
@@ -978,6 +984,8 @@ namespace SnapSwitch
 				}
 				OnError(IsyError.ErrorResponse, request, text, null);
 			}
+			if (response != null)
+				response.Close();
 		}
 	}
 }

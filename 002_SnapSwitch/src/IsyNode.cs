@@ -82,19 +82,20 @@ namespace SnapSwitch
         /// <returns></returns>
         private static string TrimName(string name)
         {
-            // Leading spaces are trimmed first so the separator search below is not thrown off by
-            // them.
+            // Leading spaces are trimmed first so the prefix test below is not thrown off by them.
             name = name.TrimStart();
-            // The name is cut at the first '.' or '-', so "Program.Kitchen" becomes "Program", not
-            // "Kitchen".
-            int i = name.IndexOfAny(new[] { '.', '-' });
-            // A separator at index 0 leaves the name uncut, because cutting there would give an
-            // empty string.
-            if (i > 0)
+            // A leading 'Program.' and a trailing '.Enabled' are cut, so "Program.Kitchen.Enabled"
+            // becomes "Kitchen", and other dots and hyphens stay. A name that is only one of them
+            // is left uncut, because cutting it would give an empty string.
+            if (name.StartsWith("Program.", StringComparison.Ordinal) && name.Length > "Program.".Length)
             {
-                name = name.Substring(0, i);
+                name = name.Substring("Program.".Length);
             }
-            name = name.TrimEnd();
+            if (name.EndsWith(".Enabled", StringComparison.Ordinal) && name.Length > ".Enabled".Length)
+            {
+                name = name.Substring(0, name.Length - ".Enabled".Length);
+            }
+            name = name.Trim();
             return name;
         }
     }

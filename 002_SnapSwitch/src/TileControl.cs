@@ -151,11 +151,10 @@ namespace SnapSwitch
                 {
                     store.DeleteFile(tileUri);
                 }
-                // The stream is not disposed if encoding throws, so the file stays open until the
-                // store is disposed.
-                IsolatedStorageFileStream stream = store.CreateFile(tileUri);
-                pngEncoder.Encode(extendedImage, stream);
-                stream.Close();
+                using (IsolatedStorageFileStream stream = store.CreateFile(tileUri))
+                {
+                    pngEncoder.Encode(extendedImage, stream);
+                }
             }
             
             return new StandardTileData

@@ -202,6 +202,17 @@ namespace SnapSwitch.Tests
             // With programs chosen, the folder is left out.
             IsyController withPrograms = await LoadAsync(includePrograms: true);
             Assert.Equal(new[] { "Morning Lights:True", "Vacation:False" }, withPrograms.Programs.Select(p => p.Name + ":" + p.IsEnabled));
+
+            // A name loses only a 'Program.' prefix and an '.Enabled' suffix.
+            int namedPort = StartServer(house =>
+            {
+                house.Descendants("name").Single(n => n.Value == "Kitchen Light").Value = "Up-Stairs Hall";
+                house.Descendants("name").Single(n => n.Value == "Vacation").Value = "Program.Vacation.Enabled";
+            });
+            IsyController named = Connect(namedPort, includePrograms: true);
+            Assert.True(await named.UpdateAllNodesAsync());
+            Assert.Equal("Up-Stairs Hall", Find(named.Devices, Dimmer).Name);
+            Assert.Equal("Vacation", Find(named.Programs, "0003").Name);
         }
 
         [Fact]
@@ -405,10 +416,12 @@ namespace SnapSwitch.Tests
             Assert.True(porch.IsOn);
         }
 
-        [Fact]
-        public async Task ANodeWithoutItsFlagGivesADataError()
+        [Theory]
+        [InlineData("node")]
+        [InlineData("group")]
+        public async Task ANodeOrSceneWithoutItsFlagGivesADataError(string element)
         {
-            int badPort = StartServer(house => house.Descendants("node").First().Attribute("flag").Remove());
+            int badPort = StartServer(house => house.Descendants(element).First().Attribute("flag").Remove());
             IsyController controller = Connect(badPort);
             Task<IsyErrorEventArgs> error = NextErrorAsync(controller);
             Assert.False(await controller.UpdateAllNodesAsync());
