@@ -62,8 +62,10 @@ namespace SnapSwitch
                 // has not been re-added yet.
                 if (pivotIndex >= pivot.Items.Count)
                 {
-                    // Pivot is probably trying to jump to the programs pivot even when programs are disabled.
-                    UpdatePivots(true);
+                    // Pivot is probably trying to jump to the programs pivot before the settings are
+                    // loaded; settings that leave programs out keep it away.
+                    IsyConnectionSettings settings = App.Current.Controller.ConnectionSettings;
+                    UpdatePivots(settings == null || settings.IncludePrograms);
                 }
                 // Checked again because UpdatePivots adds nothing when the programs pivot is
                 // already visible, and the index can still be out of range.
@@ -95,8 +97,16 @@ namespace SnapSwitch
                 this.Dispatcher.BeginInvoke((Action)(() => LoadAsync()));
             }
 
+            // Loaded fires on every return to the page, so the handler is removed before it is
+            // added and the long-lived controller holds it once.
             IsyController controller = App.Current.Controller;
-            controller.Loaded += (sender2, e2) => { this.SelectNonemptyPivot(); };
+            controller.Loaded -= HandleControllerLoaded;
+            controller.Loaded += HandleControllerLoaded;
+        }
+
+        void HandleControllerLoaded(object sender, EventArgs e)
+        {
+            this.SelectNonemptyPivot();
         }
 
         private void UpdatePivots(bool includePrograms)
@@ -226,7 +236,8 @@ namespace SnapSwitch
 
             if (pageName != null)
             {
-                pageUri = new Uri("/" + pageName + ".xaml?address=" + node.Address + "&name=" + node.Name + specialParams, UriKind.Relative);
+                // The name is escaped, so an '&', '#' or '=' in it stays part of the name.
+                pageUri = new Uri("/" + pageName + ".xaml?address=" + node.Address + "&name=" + Uri.EscapeDataString(node.Name) + specialParams, UriKind.Relative);
             }
 
             return pageUri;

@@ -104,10 +104,12 @@ namespace SnapSwitch
 
         /// <summary>
         /// Handlers are attached on Loaded rather than in the constructor, so the initial checkbox
-        /// state coming from the binding does not fire the port switch or the HTTPS dialog.
+        /// state coming from the binding does not fire the port switch or the HTTPS dialog. They
+        /// are attached once, though Loaded fires again on each return to the page.
         /// </summary>
         void SettingsPage_Loaded(object sender, RoutedEventArgs e)
         {
+            this.Loaded -= SettingsPage_Loaded;
             useHttpsCheckBox.Checked += new RoutedEventHandler(useHttpsCheckBox_Checked);
             useHttpsCheckBox.Unchecked += new RoutedEventHandler(useHttpsCheckBox_Unchecked);
         }
@@ -140,7 +142,7 @@ namespace SnapSwitch
             TaskDialog.ShowDialog("HttpsCertInfo", null, result =>
                 {
                     // none = didn't show dialog (e.g. previously shown): continue
-                    if (result != DialogResult.OK)
+                    if (result != DialogResult.OK && result != DialogResult.None)
                     {
                         // cancel
                         useHttpsCheckBox.IsChecked = false;

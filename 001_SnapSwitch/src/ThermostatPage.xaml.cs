@@ -69,13 +69,13 @@ namespace SnapSwitch
             }
         }
 
-        private void modeListPicker_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private async void modeListPicker_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // A selection change can arrive with no added item, for example when the selection is
             // cleared.
             if (e.AddedItems.Count > 0)
             {
-                this.SetThermostatMode((IsyThermostat.ThermostatMode)e.AddedItems[0]);
+                await this.SetThermostatMode((IsyThermostat.ThermostatMode)e.AddedItems[0]);
             }
         }
 
@@ -88,9 +88,11 @@ namespace SnapSwitch
             {
                 var controller = App.Current.Controller;
                 // The mode's integer value is the CLIMD argument, and the refresh brings the
-                // node's Mode back in line with the controller.
+                // node's Mode back in line with the controller. The picker then shows that mode,
+                // so a rejected or failed command does not leave it on one never applied.
                 await controller.SendNodeCommandAsync(thermostat, "set", "CLIMD", ((int)mode).ToString());
                 await controller.UpdateNodeAsync(thermostat, queryDeviceFirst: true);
+                this.modeListPicker.SelectedItem = thermostat.Mode;
             }
         }
     }

@@ -175,7 +175,7 @@ namespace SnapSwitch
                         if (key == "address")
                             address = value;
                         else if (key == "name")
-                            name = value;
+                            name = Uri.UnescapeDataString(value);
                     }
                 }
                 Type type = null;

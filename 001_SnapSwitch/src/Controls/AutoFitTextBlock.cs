@@ -49,7 +49,8 @@ namespace SnapSwitch.Controls
         /// </summary>
         public AutoFitTextBlock()
         {
-            textBlock = new TextBlock();
+            // The wrapping default never raises the change callback, so it is copied here.
+            textBlock = new TextBlock { TextWrapping = this.TextWrapping };
             // Left alignment keeps shortened or scaled text anchored to the start.
             HorizontalContentAlignment = HorizontalAlignment.Left;
             Content = textBlock;
@@ -150,8 +151,8 @@ namespace SnapSwitch.Controls
             }
             else
             {
-                // Empty text skips fitting; a null Text would throw at Length.
-                if (this.Text.Length == 0)
+                // Empty or null text, such as a binding whose source is not loaded yet, skips fitting.
+                if (string.IsNullOrEmpty(this.Text))
                 {
                     textBlock.Text = string.Empty;
                 }

@@ -21,6 +21,7 @@ namespace SnapSwitch.Controls
     {
         readonly ApplicationBar applicationBar;
         PhoneApplicationPage page;
+        Pivot subscribedPivot;
 
         public BindableApplicationBar()
         {
@@ -98,15 +99,19 @@ namespace SnapSwitch.Controls
             if (pivot != null)
             {
                 // Inside a pivot, the bar is attached only while its own pivot item is selected,
-                // so each item can show a different bar. The handler is added on every Loaded and
-                // is never removed.
-                pivot.SelectionChanged += (s, sce) =>
+                // so each item can show a different bar. The handler is added once per pivot, not
+                // on every Loaded.
+                if (pivot != subscribedPivot)
                 {
-                    if (pivot.SelectedItem == (object)pivotItem)
+                    subscribedPivot = pivot;
+                    pivot.SelectionChanged += (s, sce) =>
                     {
-                        page.ApplicationBar = applicationBar;
-                    }
-                };
+                        if (pivot.SelectedItem == (object)pivotItem)
+                        {
+                            page.ApplicationBar = applicationBar;
+                        }
+                    };
+                }
 
                 // Covers the item that is already selected at load time, since no SelectionChanged
                 // event arrives for it.

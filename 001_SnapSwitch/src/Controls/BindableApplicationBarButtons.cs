@@ -29,8 +29,8 @@ namespace SnapSwitch.Controls
 
         protected override void HandleTextChanged(DependencyPropertyChangedEventArgs e)
         {
-            // ToString on a null NewValue throws, so Text should never be cleared to null.
-            MenuItem.Text = e.NewValue.ToString();
+            // The native item refuses null text, so a null Text is shown as an empty one.
+            MenuItem.Text = (string)e.NewValue ?? string.Empty;
         }
 
         public event EventHandler Click;
@@ -76,7 +76,7 @@ namespace SnapSwitch.Controls
 
         protected override void HandleTextChanged(DependencyPropertyChangedEventArgs e)
         {
-            Button.Text = e.NewValue.ToString();
+            Button.Text = (string)e.NewValue ?? string.Empty;
         }
 
         public event EventHandler Click;

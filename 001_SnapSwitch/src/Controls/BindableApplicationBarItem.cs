@@ -103,9 +103,11 @@ namespace SnapSwitch.Controls
         private void HandleVisibilityChanged(DependencyPropertyChangedEventArgs e)
         {
             // Requires the item to sit directly inside a BindableApplicationBar, which rebuilds
-            // its items on Invalidate; any other parent throws on the cast.
+            // its items on Invalidate; any other parent throws on the cast. An item set in markup
+            // has no parent yet, and the bar reads its Visibility when the item is added.
             var appBar = (BindableApplicationBar)this.Parent;
-            appBar.Invalidate();
+            if (appBar != null)
+                appBar.Invalidate();
         }
 
         public static readonly DependencyProperty TextProperty =

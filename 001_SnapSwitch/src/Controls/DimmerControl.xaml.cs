@@ -193,8 +193,8 @@ namespace SnapSwitch.Controls
         private void brightButton_ManipulationCompleted(object sender, ManipulationCompletedEventArgs e)
         {
             enableFadingUp = false;
-            // startedFading is set on the timer thread, so a release close to the delay can race
-            // the fade start.
+            // startedFading is set on the UI thread when the fade starts, so a release before then
+            // is a quick press.
             if(startedFading)
                 StopFading(true);
             else //turned out to be a quick button press
@@ -226,7 +226,6 @@ namespace SnapSwitch.Controls
         {
             if(enableFadingUp || enableFadingDown)
             {
-                startedFading = true;
                 Dispatcher.BeginInvoke(() =>
                 {
                     // The flags are checked again on the UI thread because the button may have
@@ -241,6 +240,7 @@ namespace SnapSwitch.Controls
 
         private void StartFading(bool up)
         {
+            startedFading = true;
             RaiseCommandEvent(DimmerCommand.StartFade, up ? (byte)1 : (byte)0);
             sliderValueAnimation.From = slider.Value;
             sliderValueAnimation.To = up ? slider.Maximum : 0;

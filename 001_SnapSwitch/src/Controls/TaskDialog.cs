@@ -173,23 +173,21 @@ namespace SnapSwitch.Controls
                 throw new ArgumentException("Dialog not found: " + dialogName);
             }
 
-            // The handler unsubscribes itself on the first Closed, so reusing the shared instance
-            // never reports to an earlier caller.
+            // The handler unsubscribes itself on the first Closed, and is attached only once Show
+            // has succeeded, so reusing the shared instance never reports to an earlier caller.
+            EventHandler closedHandler = null;
             if (resultHandler != null)
             {
-                EventHandler closedHandler = null;
-
                 closedHandler = (sender, e) =>
                 {
                     dialogToShow.Closed -= closedHandler;
                     dialogToShow.Dispatcher.BeginInvoke(resultHandler, dialogToShow.Result);
                 };
-
-                dialogToShow.Closed += closedHandler;
             }
 
             dialogToShow.DataContext = dataContext;
             dialogToShow.Show();
+            dialogToShow.Closed += closedHandler;
         }
 
         /// <summary>
@@ -207,6 +205,7 @@ namespace SnapSwitch.Controls
             });
 
             await TaskEx.Run(() => completedSignal.WaitOne());
+            completedSignal.Close();
             return completedResult;
         }
 
