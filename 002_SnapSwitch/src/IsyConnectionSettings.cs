@@ -273,7 +273,7 @@ namespace SnapSwitch
         /// </summary>
         public static async Task<IsyConnectionSettings> LoadAsync()
         {
-            IsyConnectionSettings connectionSettings =
+            return
                 await
                 TaskEx.Run(
                 () =>
@@ -309,8 +309,6 @@ namespace SnapSwitch
                         }
                     }
                 });
-
-            return connectionSettings;
         }
     }
 }

@@ -30,7 +30,7 @@ namespace SnapSwitch
 		private const string FavoritesFileName = "favorites.settings";
 		private IsyConnectionSettings connectionSettings;
 		private WebClient webClient;
-		private WebClient webClient2;			// for retrieving config
+		private WebClient configWebClient;
 
 		public ObservableCollection<IsyNode> Favorites
 		{
@@ -91,9 +91,9 @@ namespace SnapSwitch
 					// LoadFavoriteAddresses reads exactly this order, so both must change
 					// together. The file name stays fixed.
 					writer.Write(favoriteAddressArray.Length);
-					for (int num = 0; num < favoriteAddressArray.Length; num++)
+					for (int i = 0; i < favoriteAddressArray.Length; i++)
 					{
-						writer.Write(favoriteAddressArray[num]);
+						writer.Write(favoriteAddressArray[i]);
 					}
 				}
 			});
@@ -138,12 +138,11 @@ namespace SnapSwitch
 		{
 			get
 			{
-				bool standardPort = (!connectionSettings.UseHttps && connectionSettings.Port == 80) || (connectionSettings.UseHttps && connectionSettings.Port == 443);
-				string uri = string.Format("{0}://{1}{2}/services",
+				bool standardPort = (!connectionSettings.UseHttps && connectionSettings.Port == IsyConnectionSettings.DefaultPort) || (connectionSettings.UseHttps && connectionSettings.Port == IsyConnectionSettings.DefaultHttpsPort);
+				return string.Format("{0}://{1}{2}/services",
 					connectionSettings.UseHttps ? "https" : "http",
 					connectionSettings.Host,
 					standardPort ? string.Empty : ":" + connectionSettings.Port);
-				return uri;
 			}
 		}
 
@@ -170,16 +169,13 @@ namespace SnapSwitch
 				Stream requestBody = await requestObject.GetRequestStreamAsync();
 				requestBody.Write(requestBytes, 0, requestBytes.Length);
 				requestBody.Close();
-				string responseText;
+				string data;
 				using (var webResponse = await requestObject.GetResponseAsync())
 				{
-					HttpWebResponse response = (HttpWebResponse)webResponse;
-					var responseStream = response.GetResponseStream();
-					responseText = await new StreamReader(responseStream).ReadToEndAsync();
+					data = await new StreamReader(webResponse.GetResponseStream()).ReadToEndAsync();
 				}
 				OnStatus(false);
 
-				string data = responseText;
 				XElement responseElement;
 				try
 				{
@@ -228,16 +224,13 @@ namespace SnapSwitch
 				Stream requestBody = await requestObject.GetRequestStreamAsync();
 				requestBody.Write(requestBytes, 0, requestBytes.Length);
 				requestBody.Close();
-				string responseText;
+				string data;
 				using (var webResponse = await requestObject.GetResponseAsync())
 				{
-					HttpWebResponse response = (HttpWebResponse)webResponse;
-					var responseStream = response.GetResponseStream();
-					responseText = await new StreamReader(responseStream).ReadToEndAsync();
+					data = await new StreamReader(webResponse.GetResponseStream()).ReadToEndAsync();
 				}
 				OnStatus(false);
 
-				string data = responseText;
 				XElement responseElement;
 				try
 				{
@@ -268,8 +261,7 @@ namespace SnapSwitch
 			{
 				OnStatus(true, "Querying " + sensorActuator.Name + " details...");
 				request = "GET " + webClient.BaseAddress + "nodes/" + sensorActuator.ActuatorAddress;
-				var downloadTask = webClient.DownloadStringTaskAsync ("nodes/" + sensorActuator.ActuatorAddress);
-				string data = await downloadTask;
+				string data = await webClient.DownloadStringTaskAsync("nodes/" + sensorActuator.ActuatorAddress);
 				OnStatus(false);
 
 				XElement responseElement;
@@ -314,7 +306,7 @@ namespace SnapSwitch
 			{
 				OnStatus(true, "Downloading devices and scenes...");
 				var downloadTask = webClient.DownloadStringTaskAsync("nodes");
-				// Fire-and-forget on webClient2, because a WebClient cannot run a second request
+				// Fire-and-forget on configWebClient, because a WebClient cannot run a second request
 				// while the nodes download is still pending on webClient. If it fails,
 				// FirmwareVersion stays null and the next full load tries again.
 				if (FirmwareVersion == null)
@@ -340,8 +332,7 @@ namespace SnapSwitch
 				if (loadPrograms)
 				{
 					OnStatus(true, "Downloading programs...");
-					string programsResult = await webClient.DownloadStringTaskAsync("programs?subfolders=true");
-					programsData = programsResult;
+					programsData = await webClient.DownloadStringTaskAsync("programs?subfolders=true");
 					OnStatus(false);
 				}
 
@@ -465,10 +456,9 @@ namespace SnapSwitch
 				if (queryDeviceFirst && !isScene && !isProgram)
 				{
 					request = "GET " + webClient.BaseAddress + "query/" + address;
-					var queryTask = webClient.DownloadStringTaskAsync("query/" + address);
 					// The query response is not used. Only completing the round trip matters
 					// before the node is read.
-					string queryData = await queryTask;
+					await webClient.DownloadStringTaskAsync("query/" + address);
 				}
 				string uriPart = isProgram ? "programs/" : "nodes/";
 				string memberList = isScene ? "?members=true" : string.Empty;
@@ -541,7 +531,7 @@ namespace SnapSwitch
 				OnConnectionFailed(request, wex);
 				return null;
 			}
-			catch (NotSupportedException ex)
+			catch (NotSupportedException)
 			{
 				if (System.Diagnostics.Debugger.IsAttached)
 					System.Diagnostics.Debugger.Break();
@@ -644,9 +634,9 @@ namespace SnapSwitch
 				var membersElement = sceneElement.Element("members");
 				if (membersElement != null)
 				{
-					foreach (var linkElemenet in membersElement.Elements("link"))
+					foreach (var linkElement in membersElement.Elements("link"))
 					{
-						string linkAddress = linkElemenet.Value;
+						string linkAddress = linkElement.Value;
 						IsyNode linkNode = devices.FirstOrDefault(d => d.Address == linkAddress);
 						// Members not yet loaded are fetched one by one. This is safe to nest
 						// because the outer UpdateNodeAsync has already called OnStatus(false), so
@@ -752,8 +742,7 @@ namespace SnapSwitch
 				// which plus one gives 0.
 				string commandName = commandPath.Substring(commandPath.IndexOf('/') + 1).Replace('/', ' ');
 				OnStatus(true, "Sending " + commandName + " to " + node.Name + " ...");
-				var downloadTask = webClient.DownloadStringTaskAsync(uri);
-				string data = await downloadTask;
+				await webClient.DownloadStringTaskAsync(uri);
 				OnStatus(false);
 			}
 			catch (WebException wex)
@@ -767,7 +756,7 @@ namespace SnapSwitch
 				OnConnectionFailed(request, wex);
 				return false;
 			}
-			catch (NotSupportedException ex)
+			catch (NotSupportedException)
 			{
 				if (System.Diagnostics.Debugger.IsAttached)
 					System.Diagnostics.Debugger.Break();
@@ -815,19 +804,19 @@ namespace SnapSwitch
 				{
 					// The same port rule as SoapRequestUri, but under /rest/. All relative paths
 					// such as "nodes" and "programs/…" resolve against this base.
-					bool standardPort = (!value.UseHttps && value.Port == 80) || (value.UseHttps && value.Port == 443);
+					bool standardPort = (!value.UseHttps && value.Port == IsyConnectionSettings.DefaultPort) || (value.UseHttps && value.Port == IsyConnectionSettings.DefaultHttpsPort);
 					string baseAddress = string.Format("{0}://{1}{2}/rest/",
 						value.UseHttps ? "https" : "http", value.Host, standardPort ? string.Empty : ":" + value.Port);
 					NetworkCredential credentials = new NetworkCredential(connectionSettings.Username, connectionSettings.Password);
 					webClient = new WebClient() { BaseAddress = baseAddress, Credentials = credentials };
 					// A second client with the same base and credentials, used only by
 					// GetFirmwareVersionAsync so it can run alongside webClient.
-					webClient2 = new WebClient() { BaseAddress = baseAddress, Credentials = credentials };
+					configWebClient = new WebClient() { BaseAddress = baseAddress, Credentials = credentials };
 				}
 				else
 				{
 					webClient = null;
-					webClient2 = null;
+					configWebClient = null;
 				}
 				RaisePropertyChanged("ConnectionSettings");
 			}
@@ -844,8 +833,7 @@ namespace SnapSwitch
 			EventHandler<IsyErrorEventArgs> handler = this.error;
 			if (handler != null)
 			{
-				IsyErrorEventArgs e = new IsyErrorEventArgs(error, request, response, ex);
-				handler(this, e);
+				handler(this, new IsyErrorEventArgs(error, request, response, ex));
 			}
 		}
 
@@ -860,8 +848,7 @@ namespace SnapSwitch
 			EventHandler<IsyStatusEventArgs> handler = this.status;
 			if (handler != null)
 			{
-				IsyStatusEventArgs e = new IsyStatusEventArgs(isActive, message);
-				handler(this, e);
+				handler(this, new IsyStatusEventArgs(isActive, message));
 			}
 			// isActive is updated after the handlers run, so handlers still see the previous
 			// state.
@@ -879,8 +866,7 @@ namespace SnapSwitch
 			EventHandler handler = this.loaded;
 			if (handler != null)
 			{
-				EventArgs e = new EventArgs();
-				handler(this, e);
+				handler(this, new EventArgs());
 			}
 		}
 		private bool isActive;
@@ -931,7 +917,7 @@ namespace SnapSwitch
 			{
 				// Parse failures and network failures are swallowed, and FirmwareVersion stays
 				// null.
-				string data = await webClient2.DownloadStringTaskAsync("config");
+				string data = await configWebClient.DownloadStringTaskAsync("config");
 				using (var reader = XmlReader.Create(new StringReader(data)))
 				{
 					if (reader.ReadToDescendant("app_version"))

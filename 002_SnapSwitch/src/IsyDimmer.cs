@@ -47,7 +47,7 @@ namespace SnapSwitch
                 {
                     // IsOn is raised only when the level crosses zero, for example 0→40 but not
                     // 40→80.
-                    bool isOnChanged = !((value == 0) == (onLevel == 0));
+                    bool isOnChanged = (value == 0) != (onLevel == 0);
                     onLevel = value;
                     RaisePropertyChanged("OnLevel");
                     RaisePropertyChanged("StatusText");
@@ -74,12 +74,12 @@ namespace SnapSwitch
                     break;
 
                 case "OL":
-                    byte temp;
-                    if (byte.TryParse(value, out temp)) //Sometimes OL has the value n.a. and not a byte
+                    byte newInitialOnLevel;
+                    if (byte.TryParse(value, out newInitialOnLevel)) //Sometimes OL has the value n.a. and not a byte
                     {
                         // Remembered as the level a bare DON restores; it is not applied right
                         // away.
-                        this.initialOnLevel = temp;
+                        this.initialOnLevel = newInitialOnLevel;
                     }
                     else // In this case then lets set the OnLevel to maximium since no other value is available
                     {

@@ -95,8 +95,7 @@ namespace SnapSwitch
             {
                 name = name.Substring(0, name.Length - ".Enabled".Length);
             }
-            name = name.Trim();
-            return name;
+            return name.Trim();
         }
     }
 }

@@ -45,7 +45,7 @@ namespace SnapSwitch
         /// lights that indicate a schedule of events, so their this value is nearly meaningless.
         /// </summary>
         /// <value>The last run time.</value>
-        public DateTime LastRunTIme
+        public DateTime LastRunTime
         {
             get { return lastRunTime; }
             private set
@@ -53,7 +53,7 @@ namespace SnapSwitch
                 if (value != lastRunTime)
                 {
                     lastRunTime = value;
-                    RaisePropertyChanged("LastRunTIme");
+                    RaisePropertyChanged("LastRunTime");
                 }
             }
         }
@@ -97,7 +97,7 @@ namespace SnapSwitch
                 {
                     case "run":
                         // The local phone clock is recorded, not a time from the ISY.
-                        LastRunTIme = DateTime.Now;
+                        LastRunTime = DateTime.Now;
                         break;
 
                     case "disable":

@@ -83,8 +83,7 @@ namespace SnapSwitch
 
                 // Reached only when every member is on, and so only when the list is not empty,
                 // since an empty scene already returned "Off".
-                byte averageOnLevel = OnLevel;
-                return String.Format("{0}%", (int)Math.Round(averageOnLevel / 2.55));
+                return String.Format("{0}%", (int)Math.Round(OnLevel / 2.55));
             }
         }
 
@@ -155,7 +154,6 @@ namespace SnapSwitch
         {
             string address = (string)memberProfileElement.Element("node");
             string onLevelString = (string)memberProfileElement.Element("OL"); // WARNING: Some devices reply with OL set to NA
-            string rampRateString = (string)memberProfileElement.Element("RR");
 
             byte onLevel;
             if (!String.IsNullOrEmpty(address) &&

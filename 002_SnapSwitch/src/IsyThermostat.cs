@@ -10,7 +10,7 @@ namespace SnapSwitch
         /// <summary>
         /// Represents the behavior mode of an IsyThermostat.
         /// </summary>
-        public enum ThermostatMode : int
+        public enum ThermostatMode
         {
             /// <summary>
             /// Indicates that the thermostat is "off", i.e. heating and cooling are not activated.

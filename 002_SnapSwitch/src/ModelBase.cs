@@ -15,8 +15,7 @@ namespace SnapSwitch
             PropertyChangedEventHandler handler = PropertyChanged;
             if (handler != null)
             {
-                var e = new PropertyChangedEventArgs(propertyName);
-                RaisePropertyChanged(handler, e);
+                RaisePropertyChanged(handler, new PropertyChangedEventArgs(propertyName));
             }
         }
 

@@ -335,7 +335,7 @@ namespace SnapSwitch.Tests
             Assert.True((await ServerNodeAsync<IsyProgram>("0003")).IsEnabled);
 
             Assert.True(await controller.SendNodeCommandAsync(vacation, "run"));
-            Assert.NotEqual(default(DateTime), vacation.LastRunTIme);
+            Assert.NotEqual(default(DateTime), vacation.LastRunTime);
 
             Assert.True(await controller.SendNodeCommandAsync(vacation, "disable"));
             Assert.False(vacation.IsEnabled);
