@@ -7,7 +7,6 @@ using System.Windows.Media.Animation;
 
 #if WINDOWS_PHONE
 using Microsoft.Phone.Controls;
-#else
 #endif
 
 namespace SnapSwitch

@@ -82,7 +82,7 @@ namespace SnapSwitch
         {
             // With no controller, every node comes from its tile link, so the tile only shows what
             // the link itself stores.
-            var isLive = (controller != null);
+            var isLive = controller != null;
             var tasks = new List<Task>(shellTiles.Count);
             foreach (var shellTile in shellTiles)
             {
@@ -105,8 +105,7 @@ namespace SnapSwitch
                 }
                 if (node != null)
                 {
-                    var t = UpdateTileAsync(shellTile, node, isLive);
-                    tasks.Add(t);
+                    tasks.Add(UpdateTileAsync(shellTile, node, isLive));
                 }
             }
             // The tile updates run together, and this call completes once every one of them has
@@ -158,7 +157,7 @@ namespace SnapSwitch
 
         static IsyNode CreateNodeFromTileUri(Uri uri)
         {
-            IsyNode retvalue = null;
+            IsyNode node = null;
             var parts = uri.ToString().Split('?');
             if (parts.Length == 2)
             {
@@ -204,11 +203,11 @@ namespace SnapSwitch
                 {
                     // Each listed node type must have a constructor that takes just the address
                     // string.
-                    retvalue = (IsyNode)Activator.CreateInstance(type, address);
-                    retvalue.Name = name;
+                    node = (IsyNode)Activator.CreateInstance(type, address);
+                    node.Name = name;
                 }
             }
-            return retvalue;
+            return node;
         }
     }
 }

@@ -69,13 +69,13 @@ namespace SnapSwitch
             string ns = typeof(TileControl).Namespace;
             // Node types with no matching tile class fall back to SwitchTile, so the result is
             // null only if SwitchTile itself cannot be found.
-            Type t = Type.GetType(ns + '.' + tileControlName) ??
+            Type tileType = Type.GetType(ns + '.' + tileControlName) ??
                 Type.GetType(ns + '.' + DefaultTileControlName);
 
             TileControl tileControl = null;
-            if (t != null)
+            if (tileType != null)
             {
-                tileControl = (TileControl)Activator.CreateInstance(t);
+                tileControl = (TileControl)Activator.CreateInstance(tileType);
                 tileControl.Title = node.Name;
                 tileControl.TileId = node.Address;
 
