@@ -315,8 +315,7 @@ namespace SnapSwitch
                 int endIndex = assemblyName.IndexOf(',', index + 1);
                 string versionName = assemblyName.Substring(index, endIndex - index);
                 Version version = new Version(versionName);
-                version = new Version(version.Major, version.Minor, version.Build);
-                return version;
+                return new Version(version.Major, version.Minor, version.Build);
             }
         }
     }

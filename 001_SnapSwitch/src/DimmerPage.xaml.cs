@@ -60,7 +60,7 @@ namespace SnapSwitch
 		{
 			var controller = App.Current.Controller;
 			// Stop fade
-			bool result = await controller.SendNodeCommandAsync(Node, "cmd", "SMAN");
+			await controller.SendNodeCommandAsync(Node, "cmd", "SMAN");
 			// Refresh node
 			controller.UpdateNodeAsync(Node, true);
 		}

@@ -50,7 +50,7 @@ namespace SnapSwitch
             }
             catch
             {
-                //nothingn can really be done here
+                //nothing can really be done here
             }
         }
 
@@ -61,10 +61,10 @@ namespace SnapSwitch
         private static string GetMethodAtTopOfStack(string stackTrace)
         {
             //the app's namespace is the full name of the App class without the trailing ".App"
-            string className = typeof(App).FullName;
+            string appNamespace = typeof(App).FullName;
             // Drops the trailing ".App" (4 characters), leaving the namespace prefix that frames
             // are matched against.
-            className = className.Substring(0, className.Length - 4);
+            appNamespace = appNamespace.Substring(0, appNamespace.Length - 4);
             // StackTrace can be null, which throws here; SaveErrorReport's catch absorbs that and
             // no report is saved.
             foreach(string line in stackTrace.Split('\n'))
@@ -77,18 +77,17 @@ namespace SnapSwitch
                 }
                 // Only frames in the app's namespace count, so framework frames above them are
                 // skipped.
-                if(processedLine.StartsWith(className + "."))
+                if(processedLine.StartsWith(appNamespace + "."))
                 {
                     //strip out namespace prefix
-                    processedLine = processedLine.Substring(className.Length + 1);
+                    processedLine = processedLine.Substring(appNamespace.Length + 1);
                     //get the method name
                     int parenthesisPos = processedLine.IndexOf('(');
                     // For "Ns.Page.OnClick(Object)" this returns "Page.OnClick"; frames without a
                     // parenthesis are skipped.
                     if(parenthesisPos >= 0)
                     {
-                        string method = processedLine.Substring(0, parenthesisPos);
-                        return method;
+                        return processedLine.Substring(0, parenthesisPos);
                     }
                 }
             }

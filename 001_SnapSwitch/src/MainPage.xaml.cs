@@ -94,7 +94,7 @@ namespace SnapSwitch
             // load. BeginInvoke lets this handler return before the load begins.
             if (this.DataContext == null)
             {
-                this.Dispatcher.BeginInvoke((Action)(() => LoadAsync()));
+                this.Dispatcher.BeginInvoke(() => LoadAsync());
             }
 
             // Loaded fires on every return to the page, so the handler is removed before it is
@@ -186,7 +186,7 @@ namespace SnapSwitch
             else
             {
                 this.UpdatePivots(controller.ConnectionSettings.IncludePrograms);
-                bool loaded = await controller.UpdateAllNodesAsync();
+                await controller.UpdateAllNodesAsync();
             }
         }
 

@@ -91,8 +91,7 @@ namespace SnapSwitch
          IsyController controller = App.Current.Controller;
          if (controller.ConnectionSettings == null)
          {
-            IsyConnectionSettings settings = await IsyConnectionSettings.LoadAsync();
-            controller.ConnectionSettings = settings;
+            controller.ConnectionSettings = await IsyConnectionSettings.LoadAsync();
          }
 
          // An empty host counts as missing settings, so the user is sent to the settings page
@@ -112,23 +111,23 @@ namespace SnapSwitch
          IsyController controller = App.Current.Controller;
          // The flag records that the node was found in the cached lists before the update, so the
          // binding below is not repeated for it.
-         bool changingNode = false;
+         bool isCachedNode = false;
 
          // Devices are searched first, then scenes, then programs; SingleOrDefault throws if one
          // list holds two nodes with the same address.
          this.Node = controller.Devices.SingleOrDefault(d => d.Address == address);
          if (Node == null)
          {
-            this.Node = controller.Scenes.SingleOrDefault((IsyScene s) => s.Address == address);
+            this.Node = controller.Scenes.SingleOrDefault(s => s.Address == address);
          }
          if (Node == null)
          {
-            this.Node = controller.Programs.SingleOrDefault((IsyProgram s) => s.Address == address);
+            this.Node = controller.Programs.SingleOrDefault(p => p.Address == address);
          }
 
          if (Node != null)
          {
-            changingNode = true;
+            isCachedNode = true;
             // Attaching only when the data context changes avoids subscribing twice when the page
             // refreshes the node it already shows.
             if (DataContext != Node)
@@ -154,7 +153,7 @@ namespace SnapSwitch
             this.Node = updatedNode;
          }
 
-         if (this.Node != null && !changingNode)
+         if (this.Node != null && !isCachedNode)
          {
             Node.PropertyChanged += HandleNodePropertyChanged;
             this.DataContext = Node;
@@ -272,8 +271,7 @@ namespace SnapSwitch
 
       private bool CanPinToStart(object parameter)
       {
-         ShellTile tile = PinnedTile;
-         return (tile == null);
+         return PinnedTile == null;
       }
 
       private async Task PinToStartAsync()
@@ -332,11 +330,11 @@ namespace SnapSwitch
          {
             // The marker is appended once, so pinning from a page that was itself opened from a
             // tile does not repeat it.
-            string tileName = "&fromTile=1";
+            string fromTileParameter = "&fromTile=1";
             string uri = this.NavigationService.CurrentSource.OriginalString;
-            if (!uri.EndsWith(tileName))
+            if (!uri.EndsWith(fromTileParameter))
             {
-               uri += tileName;
+               uri += fromTileParameter;
             }
             // HACK: The URI is always magically escaped, and there's apparently no way to prevent it.
             // http://forums.create.msdn.com/forums/p/61726/391127.aspx
@@ -400,8 +398,7 @@ namespace SnapSwitch
          PropertyChangedEventHandler handler = this.PropertyChanged;
          if (handler != null)
          {
-            var e = new PropertyChangedEventArgs(propertyName);
-            RaisePropertyChanged(handler, e);
+            RaisePropertyChanged(handler, new PropertyChangedEventArgs(propertyName));
          }
       }
 

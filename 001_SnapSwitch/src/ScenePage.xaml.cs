@@ -154,8 +154,7 @@ namespace SnapSwitch
 		{
 			// Clearing the selection raises this handler again with nothing selected, which just
 			// clears it again.
-			var lb = (ListBox)sender;
-			lb.SelectedItem = null;
+			((ListBox)sender).SelectedItem = null;
 		}
 
 		private void nodeTitle_Tap(object sender, GestureEventArgs e)
@@ -166,7 +165,7 @@ namespace SnapSwitch
 				NavigationService.Navigate(nodeUri);
 		}
 
-		private void nodeStatus_Tap(object sender, GestureEventArgs gea)
+		private void nodeStatus_Tap(object sender, GestureEventArgs e)
 		{
 			var node = ((FrameworkElement)sender).DataContext as IsyNode;
 			// Sensor actuators are left alone; the tap stays unhandled so it can bubble up.
@@ -175,7 +174,7 @@ namespace SnapSwitch
 					var controller = App.Current.Controller;
 					string command = node.IsOn ? "DOF" : "DON";
 					controller.SendNodeCommandAsync(node, "cmd", command);
-					gea.Handled = true;
+					e.Handled = true;
 				}
 			}
 		}

@@ -49,7 +49,7 @@ namespace SnapSwitch
                 if (settings.EnableBackgroundUpdates)
                 {
                     // see if it's really enabled
-                    PeriodicTask task = ScheduledActionService.Find("SnapSwitchAgent") as PeriodicTask;
+                    PeriodicTask task = ScheduledActionService.Find(App.PeriodicTaskName) as PeriodicTask;
                     if (task == null || !task.IsEnabled)
                     {
                         // disabled
@@ -133,9 +133,9 @@ namespace SnapSwitch
             string port = portTextBox.Text;
             // The port is only swapped when it still holds the default, so a custom port such as
             // 8080 is kept when HTTPS is toggled.
-            if (port == ((ushort)80).ToString())
+            if (port == IsyConnectionSettings.DefaultPort.ToString())
             {
-                portTextBox.Text = ((ushort)443).ToString();
+                portTextBox.Text = IsyConnectionSettings.DefaultHttpsPort.ToString();
             }
 
             // first-time warning
@@ -162,9 +162,9 @@ namespace SnapSwitch
         {
             // default port: switch
             string port = portTextBox.Text;
-            if (port == ((ushort)443).ToString())
+            if (port == IsyConnectionSettings.DefaultHttpsPort.ToString())
             {
-                portTextBox.Text = ((ushort)80).ToString();
+                portTextBox.Text = IsyConnectionSettings.DefaultPort.ToString();
             }
         }
 
@@ -182,20 +182,20 @@ namespace SnapSwitch
             if (!UInt16.TryParse(portTextBox.Text, out port))
             {
                 // if invalid, default
-                port = (ushort)(useHttpsCheckBox.IsChecked == true ? 443 : 80);
+                port = useHttpsCheckBox.IsChecked == true ? IsyConnectionSettings.DefaultHttpsPort : IsyConnectionSettings.DefaultPort;
             }
 
             // populate
             connectionSettings.Host = hostTextBox.Text;
             connectionSettings.Port = port;
-            connectionSettings.UseHttps = (bool)(useHttpsCheckBox.IsChecked == true);
+            connectionSettings.UseHttps = useHttpsCheckBox.IsChecked == true;
             connectionSettings.Username = usernameTextBox.Text;
             connectionSettings.Password = passwordTextBox.Password;
-            connectionSettings.IncludePrograms = (bool)(showProgramsCheckbox.IsChecked == true);
-            connectionSettings.AlwaysQueryThermostat = (bool)(queryThermostatCheckbox.IsChecked == true);
+            connectionSettings.IncludePrograms = showProgramsCheckbox.IsChecked == true;
+            connectionSettings.AlwaysQueryThermostat = queryThermostatCheckbox.IsChecked == true;
             // Indeterminate (null) counts as enabled, so the stored preference survives even when
             // the agent could not be confirmed as running.
-            connectionSettings.EnableBackgroundUpdates = (bool)(enableLiveTilesCheckbox.IsChecked != false);    // non-false: true or indeterminate (default)
+            connectionSettings.EnableBackgroundUpdates = enableLiveTilesCheckbox.IsChecked != false;    // non-false: true or indeterminate (default)
 
             Task<DialogResult> dialog = null;
             // Null means the user left the indeterminate state untouched, so the schedule is left
@@ -234,7 +234,7 @@ namespace SnapSwitch
             {
                 // Navigation waits until the user dismisses the scheduling warning; the result
                 // itself is not used.
-                DialogResult result = await dialog;
+                await dialog;
             }
 
             // update nodes (in background)

@@ -160,11 +160,11 @@ namespace SnapSwitch.Controls
                 {
                     // The final argument picks where to cut: false cuts at characters, true at
                     // whole words.
-                    textBlock.Text = TextMeasurer.FitTextWithElipsis(availableSize, this.Text, this.TextWrapping, this.FontSize, false);
+                    textBlock.Text = TextMeasurer.FitTextWithEllipsis(availableSize, this.Text, this.TextWrapping, this.FontSize, false);
                 }
                 else if (this.AutoFitMethod == AutoFitMethod.WordEllipsis)
                 {
-                    textBlock.Text = TextMeasurer.FitTextWithElipsis(availableSize, this.Text, this.TextWrapping, this.FontSize, true);
+                    textBlock.Text = TextMeasurer.FitTextWithEllipsis(availableSize, this.Text, this.TextWrapping, this.FontSize, true);
                 }
                 else
                 {

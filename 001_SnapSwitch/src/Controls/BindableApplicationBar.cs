@@ -106,7 +106,7 @@ namespace SnapSwitch.Controls
                     subscribedPivot = pivot;
                     pivot.SelectionChanged += (s, sce) =>
                     {
-                        if (pivot.SelectedItem == (object)pivotItem)
+                        if (pivot.SelectedItem == pivotItem)
                         {
                             page.ApplicationBar = applicationBar;
                         }
@@ -115,7 +115,7 @@ namespace SnapSwitch.Controls
 
                 // Covers the item that is already selected at load time, since no SelectionChanged
                 // event arrives for it.
-                if (pivot.SelectedItem == (object)pivotItem)
+                if (pivot.SelectedItem == pivotItem)
                 {
                     page.ApplicationBar = applicationBar;
                 }

@@ -124,8 +124,7 @@ namespace SnapSwitch.Controls
             EventHandler<DimmerCommandEventArgs> handler = Command;
             if(handler != null)
             {
-                var args = new DimmerCommandEventArgs(eventType, onLevel);
-                handler(this, args);
+                handler(this, new DimmerCommandEventArgs(eventType, onLevel));
             }
         }
 
@@ -245,10 +244,10 @@ namespace SnapSwitch.Controls
             sliderValueAnimation.From = slider.Value;
             sliderValueAnimation.To = up ? slider.Maximum : 0;
             sliderValueAnimation.BeginTime = TimeSpan.Zero;
-            double toGoPercent = up ? slider.Maximum - slider.Value : slider.Value;
+            double distanceToGo = up ? slider.Maximum - slider.Value : slider.Value;
             // For example, a value of 51 of 255 fading down gives 4250 * 51 / 255 = 850 ms,
             // keeping the same rate for any start.
-            sliderValueAnimation.Duration = TimeSpan.FromMilliseconds(FadeTimeMilliseconds * toGoPercent / slider.Maximum);
+            sliderValueAnimation.Duration = TimeSpan.FromMilliseconds(FadeTimeMilliseconds * distanceToGo / slider.Maximum);
             fadeStoryboard.Begin();
         }
 
@@ -279,8 +278,7 @@ namespace SnapSwitch.Controls
             PropertyChangedEventHandler handler = PropertyChanged;
             if (handler != null)
             {
-                PropertyChangedEventArgs e = new PropertyChangedEventArgs(propertyName);
-                RaisePropertyChanged(handler, e);
+                RaisePropertyChanged(handler, new PropertyChangedEventArgs(propertyName));
             }
         }
 

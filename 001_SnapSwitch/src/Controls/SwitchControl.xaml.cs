@@ -55,6 +55,8 @@ namespace SnapSwitch.Controls
 
     /// <summary>
     /// Enumerated list that indicates what particular options a dialog (e.g. <see cref="SwitchControl"/>) can display when any part needs to know what button the user clicked on.;
+    /// Yes and No are given fixed values 6 and 7 rather than following Cancel, so code relying
+    /// on these numbers must keep them.
     /// </summary>
     public enum DialogResult
     {
@@ -90,11 +92,6 @@ namespace SnapSwitch.Controls
     public enum DimmerCommand
     {
         None,
-
-        /// <summary>
-        /// Yes and No are given fixed values 6 and 7 rather than following Cancel, so code relying
-        /// on these numbers must keep them.
-        /// </summary>
         OnOff,
         FastOnOff,
         BrightDim,
@@ -189,8 +186,7 @@ namespace SnapSwitch.Controls
             EventHandler<SwitchCommandEventArgs> handler = Command;
             if (null != handler)
             {
-                SwitchCommandEventArgs e = new SwitchCommandEventArgs(on);
-                handler(this, e);
+                handler(this, new SwitchCommandEventArgs(on));
             }
         }
 
@@ -235,8 +231,7 @@ namespace SnapSwitch.Controls
             PropertyChangedEventHandler handler = this.PropertyChanged;
             if (null != handler)
             {
-                PropertyChangedEventArgs e = new PropertyChangedEventArgs(propertyName);
-                RaisePropertyChanged(handler, e);
+                RaisePropertyChanged(handler, new PropertyChangedEventArgs(propertyName));
             }
         }
 

@@ -91,11 +91,11 @@ namespace SnapSwitch.Controls
                     textBlock.FontSize = fontSizes[i];
                 }
 
-                Size size2 = new Size(textBlock.ActualWidth, textBlock.ActualHeight);
+                Size textSize = new Size(textBlock.ActualWidth, textBlock.ActualHeight);
 
                 // Continues from the size the word pass reached, so the full text can only shrink
                 // it further.
-                while (i > 0 && (size2.Height >= size.Height || size2.Width >= size.Width))
+                while (i > 0 && (textSize.Height >= size.Height || textSize.Width >= size.Width))
                 {
                     if (fontSizes[i - 1] < minFontSize)
                         break;
@@ -103,7 +103,7 @@ namespace SnapSwitch.Controls
                     --i;
                     textBlock.FontSize = fontSizes[i] * (textWrapping == TextWrapping.Wrap ? fontSizeBuffer[i] : 1);
 
-                    size2 = new Size(textBlock.ActualWidth, textBlock.ActualHeight);
+                    textSize = new Size(textBlock.ActualWidth, textBlock.ActualHeight);
                 }
 
                 // Returns the nominal table size, not the buffered size used for measuring.
@@ -117,7 +117,7 @@ namespace SnapSwitch.Controls
             }
         }
 
-        public static string FitTextWithElipsis(Size size, string text, TextWrapping textWrapping, double fontSize, bool wordEllipsis)
+        public static string FitTextWithEllipsis(Size size, string text, TextWrapping textWrapping, double fontSize, bool wordEllipsis)
         {
             try
             {
@@ -128,17 +128,17 @@ namespace SnapSwitch.Controls
                     ? new Size(size.Width, double.PositiveInfinity)
                     : new Size(double.PositiveInfinity, size.Height);
 
-                string iText = text;
+                string trimmedText = text;
                 if (!wrap)
                 {
                     // Replace all new lines with spaces, because the only meaningful text
                     // to display on a single lined TextBlock is text in the first row.
-                    iText = iText.Replace('\r', ' ').Replace('\n', ' ');
+                    trimmedText = trimmedText.Replace('\r', ' ').Replace('\n', ' ');
                 }
 
                 textBlock.FontSize = fontSize;
                 textBlock.TextWrapping = textWrapping;
-                textBlock.Text = iText;
+                textBlock.Text = trimmedText;
                 textBlock.Measure(measurementSize);
 
                 Size desiredSize = textBlock.DesiredSize;
@@ -147,15 +147,15 @@ namespace SnapSwitch.Controls
                 {
                     // Word mode cuts back to the last space. Without a space, or in character
                     // mode, one character is dropped per pass.
-                    int lastSpace = iText.LastIndexOf(' ');
+                    int lastSpace = trimmedText.LastIndexOf(' ');
 
                     if (wordEllipsis && lastSpace >= 0)
-                        iText = iText.Substring(0, lastSpace);
+                        trimmedText = trimmedText.Substring(0, lastSpace);
                     else
-                        iText = iText.Substring(0, iText.Length - 1);
+                        trimmedText = trimmedText.Substring(0, trimmedText.Length - 1);
 
-                    textBlock.Text = iText + "…";
-                    if (iText.Length == 0)  // Make sure we do not enter an infinite loop
+                    textBlock.Text = trimmedText + "…";
+                    if (trimmedText.Length == 0)  // Make sure we do not enter an infinite loop
                         break;
 
                     textBlock.Measure(measurementSize);
